@@ -1,0 +1,183 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Input;
+using System.Windows.Media;
+using Newtonsoft.Json;
+using Outils_Excel___Zalteno.Fonctions;
+
+
+namespace Outils_Excel___Zalteno.WPF_UserForms
+{
+    /// <summary>
+    /// Logique d'interaction pour ShortCutIndex.xaml
+    /// </summary>
+    public partial class ShortCutIndex : Window
+    {
+        public ICollectionView RaccourcisView { get; set; }
+        public static bool ResumeProcess;
+        public ObservableCollection<ShortCut2> LesRaccourcis { get; set; } = new ObservableCollection<ShortCut2>();
+        public ObservableCollection<ShortCut1> MesRaccourcis { get; set; } = new ObservableCollection<ShortCut1>();
+        public ShortCutIndex()
+        {
+            InitializeComponent();
+            Loaddata1();
+            RaccourcisView = CollectionViewSource.GetDefaultView(LesRaccourcis);
+            RaccourcisView.Filter = FiltreRaccourcis;
+            Loaddata2();
+            this.DataContext = this;
+            Fonctions.ApplicationInsights.ApplicationInsight("Index_Raccourcis");
+
+        }
+
+
+        private void Close_Click(object sender, RoutedEventArgs e)
+        {
+            ResumeProcess = false;
+            this.Close();
+        }
+
+        public void Loaddata1() //sur Index Raccourcis
+        {
+            var items = Read2();
+            LesRaccourcis.Clear();
+
+            foreach (var item in items)
+            {
+                LesRaccourcis.Add(item);
+            }
+        }
+        public void Loaddata2() //sur "Mes" Raccourcis
+        {
+            var items = Read();
+            MesRaccourcis.Clear();
+
+            foreach (var item in items)
+            {
+                if (item.type.StartsWith("INT"))
+                    item.type = "Remplissage de cellule";
+                else if (item.type.StartsWith("POL"))
+                    item.type = "Couleur de police";
+                else
+                {
+                    item.type = item.type.Replace("_", " ");
+                    item.color = "#F5F5F5";
+                }
+                item.keys = item.keys.Replace("^", "CTRL").Replace("%", "ALT").Replace("+", "MAJ").ToUpper();
+                if (item.keys.Length == 5)
+                {
+                    item.keys = item.keys.Insert(4, " + ");
+                }
+                else
+                {
+                    item.keys = item.keys.Insert(4, " + ");
+                    int idx = item.keys.Length - 1;
+                    item.keys = item.keys.Insert(idx, " + ");
+                }
+                MesRaccourcis.Add(item);
+            }
+        }
+
+        private bool FiltreRaccourcis(object obj)
+        {
+            if (!(obj is ShortCut2 cmd))
+                return false;
+
+            if (string.IsNullOrWhiteSpace(SearchBox.Text) || SearchBox.Text == "Recherche ...")
+                return true;
+
+            string keyword = SearchBox.Text.ToLower();
+
+            bool actionMatch = cmd.type != null && cmd.type.ToLower().Contains(keyword);
+            bool keysMatch = cmd.keys != null && cmd.keys.ToLower().Contains(keyword);
+
+            return actionMatch || keysMatch;
+        }
+        private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            RaccourcisView?.Refresh();
+        }
+
+        private void SearchBox_GotFocus(object sender, RoutedEventArgs e)
+        {
+            if (SearchBox.Text == "Recherche ...")
+            {
+                SearchBox.Text = "";
+                SearchBox.Foreground = Brushes.Black; // texte normal
+            }
+        }
+
+        private void SearchBox_LostFocus(object sender, RoutedEventArgs e)
+        {
+            if (string.IsNullOrWhiteSpace(SearchBox.Text))
+            {
+                SearchBox.Text = "Recherche ...";
+                SearchBox.Foreground = Brushes.Gray; // couleur grise pour le placeholder
+            }
+        }
+        private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (e.ChangedButton == MouseButton.Left)
+                this.DragMove(); // Déplace la fenêtre avec la souris
+        }
+
+        private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.Escape)
+            {
+                ResumeProcess = false;
+                Close();
+                e.Handled = true;
+            }
+        }
+
+
+        public static List<ShortCut1> Read()
+        {
+            try
+            {
+                string filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Apps", "2.0", "Shortcuts.json");
+
+                if (!File.Exists(filePath))
+                    return new List<ShortCut1>();
+
+                string json = File.ReadAllText(filePath);
+
+                var mesRaccourcis = JsonConvert.DeserializeObject<List<ShortCut1>>(json);
+
+                return mesRaccourcis ?? new List<ShortCut1>(); // éviter le null
+            }
+            catch
+            {
+                return new List<ShortCut1>(); // fallback si le fichier est corrompu ou inaccessible
+            }
+
+        }
+        public static List<ShortCut2> Read2()
+        {
+            try
+            {
+                string chemin = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Liste_Raccourcis.json");
+
+                if (!File.Exists(chemin))
+                    return new List<ShortCut2>();
+
+                string json = File.ReadAllText(chemin);
+                var lesRaccourcis = JsonConvert.DeserializeObject<List<ShortCut2>>(json);
+
+                return lesRaccourcis ?? new List<ShortCut2>(); // éviter le null
+            }
+            catch
+            {
+                return new List<ShortCut2>(); // fallback si le fichier est corrompu ou inaccessible
+            }
+
+        }
+    }
+
+}
