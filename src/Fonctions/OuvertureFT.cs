@@ -1,5 +1,4 @@
 using Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Tools.Excel;
 using Newtonsoft.Json;
 using Outils_Excel___Zalteno.WPF_UserForms;
 using System;
@@ -16,6 +15,21 @@ namespace Outils_Excel___Zalteno.Fonctions
             public string Type { get; set; }
             public string Formule { get; set; }
             public string Description { get; set; }
+        }
+
+        public void RunOuvertureFT()
+        {
+            OpenSheet form = new OpenSheet();
+            form.ShowDialog();
+
+            if (!OpenSheet.ResumeProcess) return;
+
+            Excel.Workbook classeur = Globals.ThisAddIn.Application.ActiveWorkbook;
+            if (classeur == null) return;
+
+            // Les feuilles de l'exercice N-1 prennent l'année de clôture.
+            foreach (Excel.Worksheet feuille in classeur.Worksheets)
+                feuille.Name = ChangeDate(feuille.Name);
         }
 
         private string ChangeDate(string PastYear)

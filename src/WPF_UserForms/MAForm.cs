@@ -1,4 +1,3 @@
-using Microsoft.VisualStudio.Tools.Applications.Runtime;
 using Newtonsoft.Json;
 using Outils_Excel___Zalteno.Fonctions;
 using System;

@@ -1,5 +1,4 @@
 using Microsoft.Office.Interop.Excel;
-using Microsoft.VisualStudio.Tools.Applications.Runtime;
 using Outils_Excel___Zalteno.Fonctions.JSON;
 using Outils_Excel___Zalteno.Fonctions.Logging;
 using Outils_Excel___Zalteno.WPF_UserForms;

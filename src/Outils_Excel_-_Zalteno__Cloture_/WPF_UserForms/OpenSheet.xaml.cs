@@ -1,5 +1,4 @@
 using Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Tools.Excel;
 using System;
 using System.Windows;
 using System.Windows.Controls;
