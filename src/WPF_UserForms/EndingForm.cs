@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
+using System.Text;
 using System.Windows.Forms;
 
 namespace Outils_Excel___Zalteno.WPF_UserForms
@@ -65,18 +66,26 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             this.Controls.Add(boutonOk);
             this.AcceptButton = boutonOk;
 
+            // Le texte d'abord, le gras ensuite : sous Mono, un AppendText après un passage mis en forme
+            // décale cette mise en forme dès que le texte a plusieurs lignes.
+            var texte = new StringBuilder();
+            var passagesGras = new List<(int debut, int longueur)>();
             foreach (RichSegment segment in segments)
             {
-                if (segment.NewLine && richText.TextLength > 0)
-                    richText.AppendText("\n");
+                if (segment.NewLine && texte.Length > 0)
+                    texte.Append('\n');
 
-                int debut = richText.TextLength;
-                richText.AppendText(segment.Text ?? string.Empty);
-                if (segment.Bold && richText.TextLength > debut)
-                {
-                    richText.Select(debut, richText.TextLength - debut);
-                    richText.SelectionFont = new Font(richText.Font, FontStyle.Bold);
-                }
+                string morceau = segment.Text ?? string.Empty;
+                if (segment.Bold && morceau.Length > 0)
+                    passagesGras.Add((texte.Length, morceau.Length));
+                texte.Append(morceau);
+            }
+
+            richText.Text = texte.ToString();
+            foreach (var (debut, longueur) in passagesGras)
+            {
+                richText.Select(debut, longueur);
+                richText.SelectionFont = new Font(richText.Font, FontStyle.Bold);
             }
             richText.Select(0, 0);
         }

@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 
 namespace Microsoft.Office.Interop.Excel
 {
@@ -16,9 +17,13 @@ namespace Microsoft.Office.Interop.Excel
 
         public int Count => Items.Count;
 
+        // Comme Excel, un nom ou un numéro inconnu est une erreur (DISP_E_BADINDEX), pas null.
         public dynamic this[object Index] => Index is string nom
-            ? Items.FirstOrDefault(w => string.Equals(w.Name, nom, StringComparison.OrdinalIgnoreCase))
-            : Items[Convert.ToInt32(Index) - 1];
+            ? Items.FirstOrDefault(w => string.Equals(w.Name, nom, StringComparison.OrdinalIgnoreCase)) ?? throw IndexHorsPlage(Index)
+            : Items.ElementAtOrDefault(Convert.ToInt32(Index) - 1) ?? throw IndexHorsPlage(Index);
+
+        internal static COMException IndexHorsPlage(object index) =>
+            new COMException("Index hors plage : " + index, unchecked((int)0x8002000B));
 
         public Workbook Add(object Template = null)
         {
@@ -78,8 +83,8 @@ namespace Microsoft.Office.Interop.Excel
         public int Count => Items.Count;
 
         public dynamic this[object Index] => Index is string nom
-            ? Items.FirstOrDefault(s => string.Equals(s.Name, nom, StringComparison.OrdinalIgnoreCase))
-            : Items[Convert.ToInt32(Index) - 1];
+            ? Items.FirstOrDefault(s => string.Equals(s.Name, nom, StringComparison.OrdinalIgnoreCase)) ?? throw Workbooks.IndexHorsPlage(Index)
+            : Items.ElementAtOrDefault(Convert.ToInt32(Index) - 1) ?? throw Workbooks.IndexHorsPlage(Index);
 
         public dynamic Add(object Before = null, object After = null, object Count = null, object Type = null)
         {
