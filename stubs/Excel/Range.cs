@@ -26,8 +26,6 @@ namespace Microsoft.Office.Interop.Excel
         public int Row { get; }
         public int Column { get; }
         public Worksheet Worksheet => _ws;
-        public dynamic Parent => _ws;
-        public Application Application => _ws.Application;
 
         private int NbLignes => LastRow - Row + 1;
         private int NbColonnes => LastCol - Column + 1;
@@ -38,7 +36,6 @@ namespace Microsoft.Office.Interop.Excel
         public Range Rows => new Range(_ws, Row, Column, LastRow, LastCol, Mode.Lignes);
         public Range Columns => new Range(_ws, Row, Column, LastRow, LastCol, Mode.Colonnes);
         public Range EntireColumn => new Range(_ws, 1, Column, Worksheet.MaxRows, LastCol, Mode.Colonnes);
-        public Range EntireRow => new Range(_ws, Row, 1, LastRow, Worksheet.MaxCols, Mode.Lignes);
 
         public int Count => (int)Math.Min(int.MaxValue,
             _mode == Mode.Lignes ? NbLignes : _mode == Mode.Colonnes ? NbColonnes : (long)NbLignes * NbColonnes);

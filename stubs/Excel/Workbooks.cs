@@ -56,7 +56,6 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public string Name { get; set; }
-        public Application Application => App;
         public Sheets Sheets { get; }
         public Sheets Worksheets => Sheets;
         public Worksheet ActiveSheet { get; internal set; }
