@@ -1,7 +1,7 @@
 // Stand-in, utilisé par les tests seulement, pour l'API JSON de Google Cloud Storage : la partie dont
 // StorageClient (Google.Cloud.Storage.V1, pointé ici par STORAGE_EMULATOR_HOST) se sert :
-// lister par préfixe (pages, délimiteur), envoyer (resumable, multipart, media), lire les métadonnées,
-// télécharger (alt=media, Range), supprimer. Tout bucket existe. Chaque objet est un fichier
+// lister par préfixe (par pages), envoyer (resumable, multipart), lire les métadonnées,
+// télécharger (alt=media), supprimer. Tout bucket existe. Chaque objet est un fichier
 // <données>/gcs/<bucket>/<nom de l'objet> ; son type de contenu est gardé dans le fichier de même nom
 // sous <données>/gcs-meta/ (sans lui, il est déduit de l'extension).
 using System.Collections.Concurrent;
@@ -124,7 +124,7 @@ partial class Gcs(string dataDir)
     async Task Lister(HttpContext ctx, string bucket, string baseUrl)
     {
         var q = ctx.Request.Query;
-        string prefixe = q["prefix"].ToString(), delim = q["delimiter"].ToString();
+        string prefixe = q["prefix"].ToString();
         var max = int.TryParse(q["maxResults"], out var mr) && mr > 0 ? Math.Min(mr, 1000) : 1000;
         var apres = q["pageToken"].ToString() is { Length: > 0 } t ? Encoding.UTF8.GetString(Convert.FromBase64String(t)) : null;
 
@@ -132,25 +132,15 @@ partial class Gcs(string dataDir)
         var noms = Directory.Exists(dossier)
             ? Directory.EnumerateFiles(dossier, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(dossier, f).Replace('\\', '/'))
             : [];
-        // Chaque entrée : un objet, ou un « préfixe » commun quand il y a un délimiteur après le préfixe.
         var entrees = noms.Where(n => n.StartsWith(prefixe, StringComparison.Ordinal))
-            .Select(n =>
-            {
-                var i = delim == "" ? -1 : n.IndexOf(delim, prefixe.Length, StringComparison.Ordinal);
-                return i < 0 ? (cle: n, prefixe: false) : (cle: n[..(i + delim.Length)], prefixe: true);
-            })
-            .Distinct()
-            .Where(e => apres is null || string.CompareOrdinal(e.cle, apres) > 0)
-            .OrderBy(e => e.cle, StringComparer.Ordinal)
+            .Where(n => apres is null || string.CompareOrdinal(n, apres) > 0)
+            .OrderBy(n => n, StringComparer.Ordinal)
             .ToList();
         var page = entrees.Take(max).ToList();
 
         var reponse = new Dictionary<string, object> { ["kind"] = "storage#objects" };
-        var items = page.Where(e => !e.prefixe).Select(e => Objet(baseUrl, bucket, e.cle)).ToList();
-        var prefixes = page.Where(e => e.prefixe).Select(e => e.cle).ToList();
-        if (items.Count > 0) reponse["items"] = items;
-        if (prefixes.Count > 0) reponse["prefixes"] = prefixes;
-        if (entrees.Count > max) reponse["nextPageToken"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(page[^1].cle));
+        if (page.Count > 0) reponse["items"] = page.Select(n => Objet(baseUrl, bucket, n)).ToList();
+        if (entrees.Count > max) reponse["nextPageToken"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(page[^1]));
         await Http.Json(ctx, 200, reponse);
     }
 
@@ -162,19 +152,8 @@ partial class Gcs(string dataDir)
         r.Headers["X-Goog-Hash"] = $"crc32c={Crc32C(data)},md5={Convert.ToBase64String(MD5.HashData(data))}";
         r.Headers["X-Goog-Generation"] = Generation(fichier).ToString();
         r.Headers["X-Goog-Stored-Content-Length"] = data.Length.ToString();
-        long debut = 0, fin = data.Length - 1;
-        var range = ctx.Request.GetTypedHeaders().Range;
-        if (range?.Ranges.Count == 1 && data.Length > 0)
-        {
-            var plage = range.Ranges.First();
-            if (plage.From is null) debut = Math.Max(0, data.Length - plage.To!.Value);
-            else { debut = plage.From.Value; fin = Math.Min(fin, plage.To ?? fin); }
-            if (debut > fin) { r.StatusCode = 416; r.Headers.ContentRange = $"bytes */{data.Length}"; return; }
-            r.StatusCode = 206;
-            r.Headers.ContentRange = $"bytes {debut}-{fin}/{data.Length}";
-        }
-        r.ContentLength = fin - debut + 1;
-        await r.Body.WriteAsync(data.AsMemory((int)debut, (int)(fin - debut + 1)));
+        r.ContentLength = data.Length;
+        await r.Body.WriteAsync(data);
     }
 
     void Supprimer(string bucket, string name)
@@ -207,20 +186,14 @@ partial class Gcs(string dataDir)
         return Path.Combine(envois, Guid.NewGuid().ToString("N"));
     }
 
-    // POST /upload/storage/v1/b/{bucket}/o?uploadType=media|multipart|resumable
+    // POST /upload/storage/v1/b/{bucket}/o?uploadType=multipart|resumable
     async Task Debut(HttpContext ctx, string bucket, string baseUrl)
     {
         var q = ctx.Request.Query;
         var type = q["uploadType"].ToString();
         string? name = q["name"], contentType = null;
         string temp = NouveauTemp();
-        if (type == "media")
-        {
-            contentType = ctx.Request.ContentType;
-            await using var f = File.Create(temp);
-            await ctx.Request.Body.CopyToAsync(f);
-        }
-        else if (type is "multipart" or "resumable")
+        if (type is "multipart" or "resumable")
         {
             Stream? metaFlux = ctx.Request.Body;
             MultipartReader? lecteur = null;
