@@ -11,9 +11,3 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlHAlign { xlHAlignGeneral = 1, xlHAlignCenter = -4108, xlHAlignLeft = -4131, xlHAlignRight = -4152 }
     public enum XlRgbColor { rgbBlack = 0, rgbRed = 255, rgbWhite = 16777215 }
 }
-
-namespace Microsoft.Vbe.Interop
-{
-    // Stand-in for the VBA editor's object model (VBIDE): only the kind of procedure that the add-in names.
-    public enum vbext_ProcKind { vbext_pk_Proc = 0, vbext_pk_Let = 1, vbext_pk_Set = 2, vbext_pk_Get = 3 }
-}

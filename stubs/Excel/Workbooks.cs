@@ -59,6 +59,7 @@ namespace Microsoft.Office.Interop.Excel
         public Sheets Sheets { get; }
         public Sheets Worksheets => Sheets;
         public Worksheet ActiveSheet { get; internal set; }
+        public Microsoft.Vbe.Interop.VBProject VBProject { get; } = new Microsoft.Vbe.Interop.VBProject();
 
         public void Activate() => App.ActiveWorkbook = this;
 

@@ -1,3 +1,4 @@
+using Microsoft.Vbe.Interop;
 using Outils_Excel___Zalteno.Fonctions;
 using Outils_Excel___Zalteno.Fonctions.JSON;
 using System;
@@ -101,6 +102,29 @@ namespace Outils_Excel___Zalteno.Tests
             JsonReader.Invalidate();
             var lus = JsonReader.GetAll().Select(s => $"{s.type}|{s.keys}|{s.color}");
             Assert.Equal(new[] { "INT|^+a|#FF8000", "POL|^+b|#0000FF", "Format_Date|^+f|", "POL|^+g|#00ff00" }, lus);
+        }
+
+        [Fact]
+        public void Migration_PurgeLesMacrosCouleurHeritees_DuXlam()
+        {
+            // Le .xlam ouvert dans Excel : deux Sub héritées et une autre dans Raccourcis_Div.
+            var xlam = Hote.Excel.Workbooks.Add();
+            xlam.Name = Raccourcis.XlamName;
+            var module = xlam.VBProject.VBComponents.Add(vbext_ComponentType.vbext_ct_StdModule);
+            module.Name = "Raccourcis_Div";
+            string[] autre = { "Option Explicit", "", "' Somme de la sélection", "Sub Somme()", "    Selection.Value = 1", "End Sub" };
+            module.CodeModule.AddFromString(string.Join("\n", new[] { "Option Explicit", "", "Sub INT_Color_FF0000()", "    ApplyInterior \"FF0000\"", "End Sub" }
+                .Concat(autre.Skip(1)).Concat(new[] { "", "Sub POL_Color_0000FF()", "    ApplyFont \"0000FF\"", "End Sub" })));
+            Hote.EcrireRaccourcis(@"[{ ""type"": ""INT_Color_FF0000"", ""keys"": ""^+a"", ""color"": null }]");
+
+            try
+            {
+                Raccourcis.MigrateV2IfNeeded();
+
+                var code = module.CodeModule;
+                Assert.Equal(autre, code.get_Lines(1, code.CountOfLines).Split(new[] { "\r\n" }, StringSplitOptions.None));
+            }
+            finally { xlam.Close(); }
         }
 
         [Fact]
