@@ -1,6 +1,7 @@
 // Hôte d'exemple : tient le rôle d'Excel pour le complément, avec le stand-in d'Excel et de VSTO (stubs/Excel).
 // Il crée un classeur vide, charge le complément et le démarre, affiche les touches liées et les boutons du ruban,
-// clique sur le bouton dont l'id est donné en argument, puis ferme le complément.
+// clique sur le bouton dont l'id est donné en argument, sert les messages de son fil d'interface jusqu'à la fin du
+// travail asynchrone du bouton, comme Excel, puis ferme le complément.
 // Comme Excel, il signale une erreur levée par le complément et continue.
 using Microsoft.Office.Core;
 using Outils_Excel___Zalteno;
@@ -10,13 +11,15 @@ using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using Excel = Microsoft.Office.Interop.Excel;
+using WinForms = System.Windows.Forms;
 
 internal static class Program
 {
     private static int Main(string[] args)
     {
         // Les rappels asynchrones du complément reviennent ici, comme sur le fil d'interface d'Excel.
-        SynchronizationContext.SetSynchronizationContext(new ContexteHote());
+        var contexte = new ContexteHote();
+        SynchronizationContext.SetSynchronizationContext(contexte);
 
         var excel = new Excel.Application();
         excel.Workbooks.Add();
@@ -51,6 +54,7 @@ internal static class Program
             {
                 Console.WriteLine($"Clic sur {args[0]} → {bouton.Attribute("onAction").Value}");
                 Executer(args[0], () => Rappel(ruban, bouton, "onAction"));
+                if (contexte.EnCours > 0) WinForms.Application.Run(contexte.Boucle);
             }
         }
 
@@ -80,8 +84,22 @@ internal static class Program
         public string Tag => null;
     }
 
+    // Un rappel async void annonce son début et sa fin au contexte où il commence. Dès le début, ses suites passent,
+    // comme dans Excel, par la file de messages Windows Forms du fil d'interface, que l'hôte sert jusqu'à sa fin.
     private sealed class ContexteHote : SynchronizationContext
     {
+        public readonly WinForms.ApplicationContext Boucle = new WinForms.ApplicationContext();
+        public int EnCours;
         public override void Post(SendOrPostCallback d, object state) => Executer("rappel", () => d(state));
+
+        public override void OperationStarted()
+        {
+            if (EnCours++ == 0) SetSynchronizationContext(new WinForms.WindowsFormsSynchronizationContext());
+        }
+
+        public override void OperationCompleted()
+        {
+            if (--EnCours == 0) Boucle.ExitThread();
+        }
     }
 }

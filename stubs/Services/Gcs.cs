@@ -1,4 +1,4 @@
-// Stand-in, utilisé par les tests seulement, pour l'API JSON de Google Cloud Storage : la partie dont
+// Stand-in, utilisé par les tests et l'hôte d'exemple, pour l'API JSON de Google Cloud Storage : la partie dont
 // StorageClient (Google.Cloud.Storage.V1, pointé ici par STORAGE_EMULATOR_HOST) se sert :
 // lister par préfixe (par pages), envoyer (resumable, multipart), lire les métadonnées,
 // télécharger (alt=media), supprimer. Tout bucket existe. Chaque objet est un fichier

@@ -1,4 +1,4 @@
-// Stand-in des services distants (tests seulement) : petites aides HTTP et fichiers communes
+// Stand-in des services distants (tests et hôte d'exemple) : petites aides HTTP et fichiers communes
 // aux quatre services (réponses JSON, erreurs au format de Google, fichiers JSON par lignes).
 using System.Text;
 using System.Text.Encodings.Web;

@@ -1,4 +1,4 @@
-// Stand-in, utilisé par les tests seulement, pour quatre services distants :
+// Stand-in, utilisé par les tests et l'hôte d'exemple (voir services.sh), pour quatre services distants :
 //  - l'API JSON de Google Cloud Storage (voir Gcs.cs) ;
 //  - le service d'extraction Zalteno (ZALTENO_API_URL) : la lecture des documents par un LLM et
 //    l'envoi du résultat par mail ne sont pas refaits, chaque demande reçue est gardée ;
