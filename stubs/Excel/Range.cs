@@ -128,13 +128,13 @@ namespace Microsoft.Office.Interop.Excel
         public Interior Interior => new Interior(this);
         public Font Font => new Font(this);
 
-        // Un format uniforme se lit comme une seule valeur ; des formats différents, cellule par cellule.
+        // Un format uniforme se lit comme une seule valeur ; des formats différents donnent null (DBNull), comme dans Excel.
         internal object LireFormat(string nom, object parDefaut)
         {
             object lu = Lire(c => c != null && c.Formats.TryGetValue(nom, out var v) ? v : parDefaut);
             if (!(lu is object[,] m)) return lu;
             object premier = m[1, 1];
-            return m.Cast<object>().All(v => Equals(v, premier)) ? premier : m;
+            return m.Cast<object>().All(v => Equals(v, premier)) ? premier : DBNull.Value;
         }
 
         internal void EcrireFormat(string nom, object valeur)

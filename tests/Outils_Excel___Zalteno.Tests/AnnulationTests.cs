@@ -44,6 +44,7 @@ namespace Outils_Excel___Zalteno.Tests
             Zone("A1").NumberFormat = "0.00";
             Zone("B1").Interior.Color = 255;
             Zone("B2").Font.Color = 65280;
+            // Formats et couleurs diffèrent d'une cellule à l'autre : Excel les lit en null sur la zone entière.
             Capturer("A1:B2", Tout);
 
             Zone("A1:B2").Value2 = "écrasé";

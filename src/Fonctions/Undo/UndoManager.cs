@@ -62,10 +62,10 @@ namespace Outils_Excel___Zalteno.Fonctions.Undo
                 };
 
                 if ((scope & SnapshotScope.Formula) != 0) snap.Formula = AsMatrix(zone.Formula);
-                if ((scope & SnapshotScope.NumberFormat) != 0) snap.NumberFormat = AsMatrix(zone.NumberFormat);
+                if ((scope & SnapshotScope.NumberFormat) != 0) snap.NumberFormat = PerCellIfMixed(zone, c => c.NumberFormat);
                 if ((scope & SnapshotScope.Value) != 0) snap.Value2 = AsMatrix(zone.Value2);
-                if ((scope & SnapshotScope.InteriorColor) != 0) snap.InteriorColor = AsMatrix(zone.Interior.Color);
-                if ((scope & SnapshotScope.FontColor) != 0) snap.FontColor = AsMatrix(zone.Font.Color);
+                if ((scope & SnapshotScope.InteriorColor) != 0) snap.InteriorColor = PerCellIfMixed(zone, c => c.Interior.Color);
+                if ((scope & SnapshotScope.FontColor) != 0) snap.FontColor = PerCellIfMixed(zone, c => c.Font.Color);
 
                 Push(snap);
                 return true;
@@ -83,6 +83,20 @@ namespace Outils_Excel___Zalteno.Fonctions.Undo
         {
             if (raw is object[,] m) return m;
             return new object[,] { { raw } };
+        }
+
+        // Un format uniforme se lit d'un coup ; dès que les cellules diffèrent, Excel renvoie null
+        // (DBNull) pour toute la zone : on relit alors cellule par cellule.
+        private static object[,] PerCellIfMixed(Microsoft.Office.Interop.Excel.Range zone,
+                                                Func<Microsoft.Office.Interop.Excel.Range, object> read)
+        {
+            object raw = read(zone);
+            if (raw != null && !(raw is DBNull)) return AsMatrix(raw);
+            var m = new object[zone.Rows.Count, zone.Columns.Count];
+            for (int r = 0; r < m.GetLength(0); r++)
+                for (int c = 0; c < m.GetLength(1); c++)
+                    m[r, c] = read((Microsoft.Office.Interop.Excel.Range)zone.Cells[r + 1, c + 1]);
+            return m;
         }
 
         private static void Push(UndoSnapshot snap)
@@ -169,7 +183,7 @@ namespace Outils_Excel___Zalteno.Fonctions.Undo
                 // NumberFormat avant Value : sinon les nombres seraient tronqués par
                 // l'ancien format avant que Value soit appliquée.
                 if ((snap.Scope & SnapshotScope.NumberFormat) != 0 && snap.NumberFormat != null)
-                    target.NumberFormat = UnwrapIfScalar(snap.NumberFormat);
+                    ApplyPerCell(target, snap.NumberFormat, (c, v) => c.NumberFormat = v);
 
                 // Formula couvre les cellules-formules. Si on capturait Formula, on
                 // ne doit PAS écraser avec Value2 (qui aplatirait les formules en valeurs
@@ -180,10 +194,10 @@ namespace Outils_Excel___Zalteno.Fonctions.Undo
                     target.Value2 = UnwrapIfScalar(snap.Value2);
 
                 if ((snap.Scope & SnapshotScope.InteriorColor) != 0 && snap.InteriorColor != null)
-                    target.Interior.Color = UnwrapIfScalar(snap.InteriorColor);
+                    ApplyPerCell(target, snap.InteriorColor, (c, v) => c.Interior.Color = v);
 
                 if ((snap.Scope & SnapshotScope.FontColor) != 0 && snap.FontColor != null)
-                    target.Font.Color = UnwrapIfScalar(snap.FontColor);
+                    ApplyPerCell(target, snap.FontColor, (c, v) => c.Font.Color = v);
 
                 if (snap.WasProtected && !ws.ProtectContents)
                     ws.Protect();
@@ -214,6 +228,16 @@ namespace Outils_Excel___Zalteno.Fonctions.Undo
         {
             if (m.GetLength(0) == 1 && m.GetLength(1) == 1) return m[m.GetLowerBound(0), m.GetLowerBound(1)];
             return m;
+        }
+
+        // Une valeur seule va à toute la zone ; une matrice lue cellule par cellule se rend de même.
+        private static void ApplyPerCell(Microsoft.Office.Interop.Excel.Range target, object[,] m,
+                                         Action<Microsoft.Office.Interop.Excel.Range, object> write)
+        {
+            if (m.GetLength(0) == 1 && m.GetLength(1) == 1) { write(target, UnwrapIfScalar(m)); return; }
+            for (int r = 0; r < m.GetLength(0); r++)
+                for (int c = 0; c < m.GetLength(1); c++)
+                    write((Microsoft.Office.Interop.Excel.Range)target.Cells[r + 1, c + 1], m[r, c]);
         }
 
         private static Workbook FindWorkbook(string name)
