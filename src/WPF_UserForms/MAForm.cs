@@ -155,7 +155,16 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
 
             if (SendBtn.IsChecked == true)
             {
-                await UploadMAFiles();
+                try
+                {
+                    await UploadMAFiles();
+                }
+                catch (System.Exception ex)
+                {
+                    // Envoi interrompu : la sélection est oubliée, pour que Valider ne demande pas le traitement de fichiers absents.
+                    Path1.Text = "Aucun fichier sélectionné";
+                    System.Windows.Forms.MessageBox.Show("Erreur critique : " + ex.Message);
+                }
             }
         }
 
@@ -200,7 +209,15 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                     return;
                 }
 
-                await GoogleCloudStorageService.APIGCP(TransformFiles(files), "Marges arrières", EmailTxtBox.Text, ClotureDate.ToString("yyyy") + "-" + ClotureDate.ToString("MM") + " " + EntTxtBox.Text.ToUpper() + " - Récap marges arrières");
+                try
+                {
+                    await GoogleCloudStorageService.APIGCP(TransformFiles(files), "Marges arrières", EmailTxtBox.Text, ClotureDate.ToString("yyyy") + "-" + ClotureDate.ToString("MM") + " " + EntTxtBox.Text.ToUpper() + " - Récap marges arrières");
+                }
+                catch (System.Exception ex)
+                {
+                    System.Windows.Forms.MessageBox.Show("Erreur critique : " + ex.Message);
+                    return;
+                }
 
                 using (EndingForm form = new EndingForm("Succès de la requête", "Vos fichiers sont en cours de traitement, vous receverez un mail lorsque celui ci est terminé !", isSuccess: true))
                 {

@@ -110,7 +110,16 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 if (SendBtn.IsChecked == true)
                 {
                     Timestamp = DateTime.Now;
-                    await UploadTVAFiles();
+                    try
+                    {
+                        await UploadTVAFiles();
+                    }
+                    catch (Exception ex)
+                    {
+                        // Envoi interrompu : la sélection est oubliée, pour que Valider ne demande pas le traitement de fichiers absents.
+                        Path1.Text = "Aucun fichier sélectionné";
+                        System.Windows.Forms.MessageBox.Show("Erreur critique : " + ex.Message);
+                    }
                 }
             }
         }
@@ -159,8 +168,16 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 }
                 else
                 {
-                    await Fonctions.GoogleCloudStorageService.APIGCP(TransformFiles(files), "TVA",
-                        this.EmailTxtBox.Text, ClotureDate.ToString("yyyy") + "-" + ClotureDate.ToString("MM") + " " + this.EntTxtBox.Text.ToUpper() + " - Récap déclarations CA3");
+                    try
+                    {
+                        await Fonctions.GoogleCloudStorageService.APIGCP(TransformFiles(files), "TVA",
+                            this.EmailTxtBox.Text, ClotureDate.ToString("yyyy") + "-" + ClotureDate.ToString("MM") + " " + this.EntTxtBox.Text.ToUpper() + " - Récap déclarations CA3");
+                    }
+                    catch (Exception ex)
+                    {
+                        System.Windows.Forms.MessageBox.Show("Erreur critique : " + ex.Message);
+                        return;
+                    }
 
                     using (EndingForm endingPopup = new EndingForm("Succès de la requête", "Vos fichiers sont en cours de traitement, vous receverez un mail lorsque celui ci est terminé !", true))
                     {
