@@ -291,7 +291,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 return;
 
             Excel.Range chk_valid = worksheet.Range["B3"];
-            string existingDrive = chk_valid.Value2.ToString() ?? "";
+            string existingDrive = chk_valid.Value2?.ToString() ?? "";
             switch (existingDrive)
             {
                 case "0":
@@ -321,7 +321,9 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 default:
                     System.Windows.Forms.MessageBox.Show("Matrice non trouvé, veuillez vous rendre sur la page principale de la matrice 'Contrôle CA'");
                     ResumeProcess = false;
-                    this.Close();
+                    // Appelée depuis le constructeur : une fenêtre WPF fermée avant d'être montrée ne peut plus l'être
+                    // (ShowDialog lèverait), elle se ferme donc dès son chargement.
+                    this.Loaded += (s, e) => this.Close();
                     break;
             }
         }
