@@ -257,11 +257,9 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
         // Chemins gs:// des fichiers envoyés, tels qu'ils sont nommés dans le bucket.
         private string[] TransformFiles(string[] inputFiles)
         {
-            var transformedFiles = inputFiles
+            return inputFiles
                 .Select(f => "gs://zalteno-extraction-ai-storage/" + "API/Docs-MA/" + Timestamp.ToString("yyyy-MM-dd_HH-mm-ss") + "-" + Path.GetFileName(f))
                 .ToArray();
-
-            return transformedFiles;
         }
 
         // Envoie tous les PDF sélectionnés vers le bucket de stockage.
@@ -299,11 +297,10 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
 
                     loadingForm.UpdateStatus("Chargement des fichiers", "Chargement de votre versement : " + inputFileName);
 
-                    string inputLocalFilePath = filePath.ToString();
                     string outputGCPFilePath = "API/Docs-MA/" + Timestamp.ToString("yyyy-MM-dd_HH-mm-ss") + "-" + inputFileName;
                     filenumber++;
 
-                    await storageService.UploadPdfOnlyAsync(inputLocalFilePath, outputGCPFilePath);
+                    await storageService.UploadPdfOnlyAsync(filePath, outputGCPFilePath);
                 }
 
                 ApplicationInsights.ApplicationInsight("Automatisation_MA", filenumber, true);
@@ -326,14 +323,14 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             {
                 string GoogleCloudBucket = "zalteno-extraction-ai-storage";
 
-                string outputGCPFolder = "results/" + Filename;
-                string outputLocalFolder = Path.Combine(Path.GetTempPath(), Path.GetFileName(outputGCPFolder));
+                string outputGCPFilePath = "results/" + Filename;
+                string outputLocalFilePath = Path.Combine(Path.GetTempPath(), Path.GetFileName(outputGCPFilePath));
                 GoogleCloudStorageService storageService = new GoogleCloudStorageService(GoogleCloudBucket);
-                await storageService.DownloadFile(outputGCPFolder, outputLocalFolder);
+                await storageService.DownloadFile(outputGCPFilePath, outputLocalFilePath);
 
-                RunCoherenceCheckAndExport(outputLocalFolder, avecDetail);
+                RunCoherenceCheckAndExport(outputLocalFilePath, avecDetail);
 
-                File.Delete(outputLocalFolder);
+                File.Delete(outputLocalFilePath);
             }
             catch (System.Exception ex)
             {
@@ -642,7 +639,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
 
             var anomalies = new List<MAAnomalie>();
 
-            var documentsValidesTotaux = new HashSet<string>();
+            var documentsTotauxInvalides = new HashSet<string>();
 
             foreach (var doc in documents)
             {
@@ -650,7 +647,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 // n'est pas contrôlé plus loin.
                 if (ValidateSyntheseEtLignesVirement(doc, anomalies))
                 {
-                    documentsValidesTotaux.Add(doc.Id);
+                    documentsTotauxInvalides.Add(doc.Id);
                 }
                 else
                 {
@@ -880,7 +877,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             decimal attendu = doc.Result.SyntheseGlobale.MontantTotalVirement;
             decimal ecart = totalLignes - attendu;
 
-            if (Math.Abs(ecart) > 0.01m)
+            if (Math.Abs(ecart) > MontantTolerance)
             {
                 anomalies.Add(new MAAnomalie
                 {
@@ -952,7 +949,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 decimal totalTtc = ht + tva;
                 decimal ecartBordereau = ligne.Montant - totalTtc;
 
-                if (Math.Abs(ecartBordereau) > 0.01m)
+                if (Math.Abs(ecartBordereau) > MontantTolerance)
                 {
                     var premier = correspondants.First();
                     string dateCorrespondante = premier.DateVersement;
@@ -1019,7 +1016,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
 
                 decimal ecart = totalBordereau - totalVersements;
 
-                if (Math.Abs(ecart) > 0.01m)
+                if (Math.Abs(ecart) > MontantTolerance)
                 {
                     var premier = correspondants.First();
                     string dateCorrespondante = premier.DateVersement;
@@ -1058,7 +1055,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             if (doc?.Result == null) return;
             if (doc.Result.FacturesReddition == null) return;
             if (doc.Result.LignesVirement == null) return;
-            string dateintel = doc.Result.Metadata?.DateDocument ?? "date inconnue";
+            string dateDocument = doc.Result.Metadata?.DateDocument ?? "date inconnue";
             foreach (var ligne in doc.Result.LignesVirement)
             {
                 if (string.IsNullOrEmpty(ligne?.Libelle) || ligne.Libelle.IndexOf("COOP", StringComparison.OrdinalIgnoreCase) < 0) continue;
@@ -1075,9 +1072,9 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                         Tableau = "lignes_virement → factures_reddition",
                         Champ = $"montant (ligne Coop \"{ligne.Libelle}\")",
                         Valeur = $"{ligne.Montant:0.00} — aucun (montant_ht + montant_tva) correspondant dans factures_reddition",
-                        Message = $"Un reversement Coopernic / Coopelec semble manquant dans les reversements du {dateintel} (ligne \"{ligne.Libelle}\", montant {montantFmt}).",
+                        Message = $"Un reversement Coopernic / Coopelec semble manquant dans les reversements du {dateDocument} (ligne \"{ligne.Libelle}\", montant {montantFmt}).",
                         Identifiant = ligne.Libelle,
-                        Date = dateintel,
+                        Date = dateDocument,
                         Ecart = ligne.Montant,
                         TermesGrasSupplementaires = new List<string> { montantFmt }
                     });
@@ -1490,9 +1487,9 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 throw new FileNotFoundException("Fichier JSON introuvable : " + cheminJson);
 
             string nomTemplate = avecDetail ? MA_TEMPLATE_FILE : MA_TEMPLATE_FILE_SS_DETAIL;
-            string cheminExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, nomTemplate);
-            if (!File.Exists(cheminExe))
-                throw new FileNotFoundException("Template introuvable : " + cheminExe);
+            string cheminTemplate = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, nomTemplate);
+            if (!File.Exists(cheminTemplate))
+                throw new FileNotFoundException("Template introuvable : " + cheminTemplate);
 
             List<MADocument> documents = JsonConvert.DeserializeObject<List<MADocument>>(File.ReadAllText(cheminJson)) ?? new List<MADocument>();
             if (documents.Count == 0) throw new InvalidOperationException("Le JSON ne contient aucun document.");
@@ -1528,7 +1525,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
 
                 // Template ouvert en lecture seule, sa feuille est copiée avant la première
                 // feuille du classeur utilisateur.
-                templateWb = app.Workbooks.Open(cheminExe, Type.Missing, true); // true = ReadOnly
+                templateWb = app.Workbooks.Open(cheminTemplate, Type.Missing, true); // true = ReadOnly
                 templateWs = templateWb.Sheets[TemplateSheetName];
                 classeurSheetsToReleaseLater = classeurActuel.Sheets;
                 templateWs.Copy(Before: classeurSheetsToReleaseLater[1]);
@@ -1833,12 +1830,12 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 : 0.0;
 
             // Date écrite comme texte.
-            Excel.Range dateCell = (Excel.Range)ws.Range["A" + row.ToString()];
+            Excel.Range dateCell = ws.Range["A" + row.ToString()];
             try { dateCell.NumberFormat = "@"; }
             finally { System.Runtime.InteropServices.Marshal.ReleaseComObject(dateCell); }
 
             // Écriture par sous-blocs contigus, en sautant les colonnes insérées.
-            int debutSousBloc = 1;
+            int debutSousBloc = FirstDataCol;
             for (int c = 2; c <= LastMappedContigCol; c++)
             {
                 if (EstColonneInseree(c))
@@ -1935,10 +1932,10 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 ? SommeOuFormule(new[] { r.SyntheseGlobale.MontantTotalVirement })
                 : 0.0;
 
-            Excel.Range dateCell = (Excel.Range)ws.Range["A" + row.ToString()];
+            Excel.Range dateCell = ws.Range["A" + row.ToString()];
             try { dateCell.NumberFormat = "@"; }
             finally { System.Runtime.InteropServices.Marshal.ReleaseComObject(dateCell); }
-            EcrireSousBloc(ws, row, rowData, 1, LastMappedContigColSsDetail);
+            EcrireSousBloc(ws, row, rowData, FirstDataCol, LastMappedContigColSsDetail);
             EcrireSousBloc(ws, row, rowData, LastDataColSsDetail, LastDataColSsDetail); // Total, écrit à part
 
             int rowInf = row + 1;
@@ -2003,7 +2000,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
         private static void SignalerAnneeNonReportee(List<MAAnomalie> anomalies, MADocument doc, string libelleColonne, int annee, decimal montant)
         {
             if (anomalies == null || montant == 0m) return;
-            string dateIntel = doc?.Result?.Metadata?.DateDocument ?? "date inconnue";
+            string dateDocument = doc?.Result?.Metadata?.DateDocument ?? "date inconnue";
             string montantFmt = montant.ToString("N2", CultureInfo.GetCultureInfo("fr-FR")) + " €";
             string cause = annee > 0 ? $"année {annee} absente du tableau" : "année non renseignée";
             anomalies.Add(new MAAnomalie
@@ -2012,9 +2009,9 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 Tableau = "remplissage → ventilation par année",
                 Champ = $"{libelleColonne} ({cause})",
                 Valeur = $"montant {montantFmt} non reporté ({cause})",
-                Message = $"Le reversement « {libelleColonne} » du {dateIntel} n'a pas pu être reporté dans le tableau ({montantFmt}) : {cause}.",
+                Message = $"Le reversement « {libelleColonne} » du {dateDocument} n'a pas pu être reporté dans le tableau ({montantFmt}) : {cause}.",
                 Identifiant = libelleColonne,
-                Date = dateIntel,
+                Date = dateDocument,
                 Ecart = montant,
                 TermesGrasSupplementaires = new List<string> { montantFmt }
             });
