@@ -32,18 +32,17 @@ namespace Outils_Excel___Zalteno.Fonctions
                 feuille.Name = ChangeDate(feuille.Name);
         }
 
-        private string ChangeDate(string PastYear)
+        private string ChangeDate(string nomFeuille)
         {
             DateTime DateCloture = OpenSheet.ClotureDate;
-            string oldfirstpart = (DateCloture.Year - 1).ToString();
-            string newfirstpart = DateCloture.Year.ToString();
-            if (PastYear.Contains(oldfirstpart))
+            string ancienneAnnee = (DateCloture.Year - 1).ToString();
+            string nouvelleAnnee = DateCloture.Year.ToString();
+            if (nomFeuille.Contains(ancienneAnnee))
             {
-                PastYear = PastYear.Replace(oldfirstpart, newfirstpart).Replace("(2)", "");
-                return PastYear;
+                return nomFeuille.Replace(ancienneAnnee, nouvelleAnnee).Replace("(2)", "");
             }
             else
-                return PastYear;
+                return nomFeuille;
         }
 
     }

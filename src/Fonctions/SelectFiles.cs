@@ -45,15 +45,15 @@ namespace Outils_Excel___Zalteno.Fonctions
 
                 try
                 {
-                    foreach (string item in cheminsPDF)
+                    foreach (string cheminPDF in cheminsPDF)
                     {
-                        string nomFichier = Path.GetFileName(item);
+                        string nomFichier = Path.GetFileName(cheminPDF);
                         loadingForm.UpdateStatus("Traitement OCR en cours...",
                           "OCR en cours sur vos documents : " + nomFichier);
 
                         try
                         {
-                            await Applications_IA.MistralOCR.RunOCR(item);
+                            await Applications_IA.MistralOCR.RunOCR(cheminPDF);
                         }
                         catch (Exception ex)
                         {

@@ -32,15 +32,15 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             if (OptionnalSetting.Visibility == Visibility.Collapsed)
             {
                 OptionnalSetting.Visibility = Visibility.Visible;
-                var textBlock1 = Arrow.Template.FindName("TextBlock", Arrow) as TextBlock;
-                textBlock1.Text = "▲";
+                var arrowTextBlock = Arrow.Template.FindName("TextBlock", Arrow) as TextBlock;
+                arrowTextBlock.Text = "▲";
                 Height = 425;
             }
             else
             {
                 OptionnalSetting.Visibility = Visibility.Collapsed;
-                var textBlock2 = Arrow.Template.FindName("TextBlock", Arrow) as TextBlock;
-                textBlock2.Text = "▼";
+                var arrowTextBlock = Arrow.Template.FindName("TextBlock", Arrow) as TextBlock;
+                arrowTextBlock.Text = "▼";
                 Height = 275;
             }
         }
@@ -56,8 +56,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
         {
             DateTime validDate;
 
-            bool isValid = DateTime.TryParse(DateTxtBox.Text, out validDate);
-            if (isValid)
+            if (DateTime.TryParse(DateTxtBox.Text, out validDate))
             {
                 ClotureDate = validDate;
             }
@@ -74,13 +73,13 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
 
         private void Plage1_Click(object sender, RoutedEventArgs e)
         {
-            Application excelClasseurs = Globals.ThisAddIn.Application;
+            Application excelApp = Globals.ThisAddIn.Application;
             Microsoft.Office.Interop.Excel.Range plage1Range = null;
             Hide();
 
             try
             {
-                plage1Range = excelClasseurs.InputBox(
+                plage1Range = excelApp.InputBox(
                     "Séléctionnez une plage de cellules :",
                     "Choisir une plage",
                     Type.Missing, Type.Missing,
@@ -100,13 +99,13 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
         }
         private void Plage2_Click(object sender, RoutedEventArgs e)
         {
-            Application excelClasseurs = Globals.ThisAddIn.Application;
+            Application excelApp = Globals.ThisAddIn.Application;
             Microsoft.Office.Interop.Excel.Range plage2Range = null;
             Hide();
 
             try
             {
-                plage2Range = excelClasseurs.InputBox(
+                plage2Range = excelApp.InputBox(
                     "Séléctionnez une plage de cellules :",
                     "Choisir une plage",
                     Type.Missing, Type.Missing,
@@ -126,13 +125,13 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
         }
         private void Plage3_Click(object sender, RoutedEventArgs e)
         {
-            Application excelClasseurs = Globals.ThisAddIn.Application;
+            Application excelApp = Globals.ThisAddIn.Application;
             Microsoft.Office.Interop.Excel.Range plage3Range = null;
             Hide();
 
             try
             {
-                plage3Range = excelClasseurs.InputBox(
+                plage3Range = excelApp.InputBox(
                     "Séléctionnez une plage de cellules :",
                     "Choisir une plage",
                     Type.Missing, Type.Missing,

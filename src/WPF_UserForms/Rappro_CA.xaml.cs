@@ -10,7 +10,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
     using System.Windows.Media;
     using Excel = Microsoft.Office.Interop.Excel;
 
-    public partial class Rappro_CA : System.Windows.Window, System.Windows.Markup.IComponentConnector
+    public partial class Rappro_CA : System.Windows.Window
     {
         public static bool ResumeProcess;
         public Rappro_CA()
@@ -25,27 +25,27 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             this.Close();
         }
 
-        public string path = string.Empty;
-        public string path2 = string.Empty;
-        public string path3 = string.Empty;
-        public string path4 = string.Empty;
+        public string magasinPath = string.Empty;
+        public string drivePath = string.Empty;
+        public string drive2Path = string.Empty;
+        public string drive3Path = string.Empty;
 
         private string SelectFiles(string etablissement)
         {
-            OpenFileDialog dialog1 = new OpenFileDialog();
+            OpenFileDialog dialog = new OpenFileDialog();
 
-            dialog1.Title = $"Sélectionner TRA PAR RAYON {etablissement} - Excel";
-            dialog1.Filter = "Fichiers Excel (*.xlsx;*.xls;*.xlsm;*.xlsb)|*.xlsx;*.xls;*.xlsm;*.xlsb|Tous les fichiers (*.*)|*.*";
-            dialog1.Multiselect = false;
+            dialog.Title = $"Sélectionner TRA PAR RAYON {etablissement} - Excel";
+            dialog.Filter = "Fichiers Excel (*.xlsx;*.xls;*.xlsm;*.xlsb)|*.xlsx;*.xls;*.xlsm;*.xlsb|Tous les fichiers (*.*)|*.*";
+            dialog.Multiselect = false;
 
-            if (dialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                string fileExtension = Path.GetExtension(dialog1.FileName).ToLower();
+                string fileExtension = Path.GetExtension(dialog.FileName).ToLower();
                 string[] allowedExtensions = { ".xlsx", ".xls", ".xlsm" };
 
                 if (allowedExtensions.Contains(fileExtension))
                 {
-                    return dialog1.FileName;
+                    return dialog.FileName;
                 }
                 else
                 {
@@ -60,10 +60,10 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
         private void Button_Click1(object sender, System.Windows.RoutedEventArgs e)
         {
             this.Path1.Text = "";
-            path = SelectFiles("Magasin");
-            if (path != string.Empty)
+            magasinPath = SelectFiles("Magasin");
+            if (magasinPath != string.Empty)
             {
-                string fileName = System.IO.Path.GetFileName(path);
+                string fileName = System.IO.Path.GetFileName(magasinPath);
                 BrushConverter converter = new BrushConverter();
                 this.Path1.Foreground = (Brush)converter.ConvertFrom("#92D050");
                 this.Path1.Text = $"✔ {fileName}";
@@ -73,10 +73,10 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
         private void Button_Click2(object sender, System.Windows.RoutedEventArgs e)
         {
             this.Path2.Text = "";
-            path2 = SelectFiles("Drive");
-            if (path2 != string.Empty)
+            drivePath = SelectFiles("Drive");
+            if (drivePath != string.Empty)
             {
-                string fileName = System.IO.Path.GetFileName(path2);
+                string fileName = System.IO.Path.GetFileName(drivePath);
                 BrushConverter converter = new BrushConverter();
                 this.Path2.Foreground = (Brush)converter.ConvertFrom("#92D050");
                 this.Path2.Text = $"✔ {fileName}";
@@ -86,10 +86,10 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
         private void Button_Click3(object sender, System.Windows.RoutedEventArgs e)
         {
             this.Path3.Text = "";
-            path3 = SelectFiles("Drive 2");
-            if (path3 != string.Empty)
+            drive2Path = SelectFiles("Drive 2");
+            if (drive2Path != string.Empty)
             {
-                string fileName = System.IO.Path.GetFileName(path3);
+                string fileName = System.IO.Path.GetFileName(drive2Path);
                 BrushConverter converter = new BrushConverter();
                 this.Path3.Foreground = (Brush)converter.ConvertFrom("#92D050");
                 this.Path3.Text = $"✔ {fileName}";
@@ -99,10 +99,10 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
         private void Button_Click4(object sender, System.Windows.RoutedEventArgs e)
         {
             this.Path4.Text = "";
-            path4 = SelectFiles("Drive 3");
-            if (path4 != string.Empty)
+            drive3Path = SelectFiles("Drive 3");
+            if (drive3Path != string.Empty)
             {
-                string fileName = System.IO.Path.GetFileName(path4);
+                string fileName = System.IO.Path.GetFileName(drive3Path);
                 BrushConverter converter = new BrushConverter();
                 this.Path4.Foreground = (Brush)converter.ConvertFrom("#92D050");
                 this.Path4.Text = $"✔ {fileName}";
@@ -112,32 +112,32 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
         private void Confirm_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             Excel.Application app = Globals.ThisAddIn.Application;
-            if (path != string.Empty)
+            if (magasinPath != string.Empty)
             {
                 app.Worksheets[2].UsedRange.ClearContents();
-                TraitementDoc(path, 2);
+                TraitementDoc(magasinPath, 2);
             }
-            if (path2 != string.Empty)
+            if (drivePath != string.Empty)
             {
                 app.Worksheets[3].UsedRange.ClearContents();
-                TraitementDoc(path2, 3);
+                TraitementDoc(drivePath, 3);
             }
-            if (path3 != string.Empty)
+            if (drive2Path != string.Empty)
             {
                 app.Worksheets[4].UsedRange.ClearContents();
-                TraitementDoc(path3, 4);
+                TraitementDoc(drive2Path, 4);
             }
-            if (path4 != string.Empty)
+            if (drive3Path != string.Empty)
             {
                 app.Worksheets[5].UsedRange.ClearContents();
-                TraitementDoc(path4, 5);
+                TraitementDoc(drive3Path, 5);
             }
 
             Fonctions.ApplicationInsights.ApplicationInsight("Automatisation_CA", 1);
             this.Close();
         }
 
-        private void TraitementDoc(string path, long sheet)
+        private void TraitementDoc(string path, long sheetIndex)
         {
             try
             {
@@ -202,9 +202,9 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 worksheet.Range["A1:AZ1"].HorizontalAlignment = Excel.XlHAlign.xlHAlignCenter;
 
                 // supp magasin
-                Excel.Range column = worksheet.Columns[1].Find("Total général", Excel.XlFindLookIn.xlValues, Excel.XlLookAt.xlWhole, Excel.XlSearchOrder.xlByRows, Excel.XlSearchDirection.xlNext);
+                Excel.Range totalGeneralRow = worksheet.Columns[1].Find("Total général", Excel.XlFindLookIn.xlValues, Excel.XlLookAt.xlWhole, Excel.XlSearchOrder.xlByRows, Excel.XlSearchDirection.xlNext);
 
-                for (int i = column.Row - 6; i >= 1; i--)
+                for (int i = totalGeneralRow.Row - 6; i >= 1; i--)
                 {
                     if (string.IsNullOrWhiteSpace(worksheet.Cells[i, 2].Value?.ToString()))
                     {
@@ -212,9 +212,9 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                     }
                 }
 
-                Excel.Range column2 = worksheet.Columns[1].Find("Total rayons", Excel.XlFindLookIn.xlValues, Excel.XlLookAt.xlWhole, Excel.XlSearchOrder.xlByRows, Excel.XlSearchDirection.xlNext);
+                Excel.Range totalRayonsRow = worksheet.Columns[1].Find("Total rayons", Excel.XlFindLookIn.xlValues, Excel.XlLookAt.xlWhole, Excel.XlSearchOrder.xlByRows, Excel.XlSearchDirection.xlNext);
 
-                for (int i = 2; i <= column2.Row; i++)
+                for (int i = 2; i <= totalRayonsRow.Row; i++)
                 {
                     if (string.IsNullOrWhiteSpace(worksheet.Cells[i, 1].Value?.ToString()))
                     {
@@ -225,7 +225,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 worksheet.Columns["A:A"].Insert();
                 worksheet.Range["A1"].Value = "CODE";
                 worksheet.Range["A1"].Font.Bold = true;
-                for (int i = 2; i <= column2.Row - 1; i++)
+                for (int i = 2; i <= totalRayonsRow.Row - 1; i++)
                 {
                     int length = worksheet.Cells[i, 2].Value.Length;
                     if (char.IsDigit(worksheet.Cells[i,2].Value.ToString().Trim()[2]))
@@ -241,37 +241,37 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 }
 
                 // insert new empty line between code and total
-                worksheet.Rows[$"{column2.Row}:{column2.Row}"].Insert();
+                worksheet.Rows[$"{totalRayonsRow.Row}:{totalRayonsRow.Row}"].Insert();
 
-                Excel.Range lastcolumn = worksheet.Columns[2].Find("Total général", Excel.XlFindLookIn.xlValues, Excel.XlLookAt.xlWhole, Excel.XlSearchOrder.xlByRows, Excel.XlSearchDirection.xlNext);
-                worksheet.Cells[lastcolumn.Row + 1, 2].Value = "Ecart :";
-                worksheet.Cells[lastcolumn.Row + 1, 4].Formula = $"={worksheet.Cells[lastcolumn.Row, 4].Address}-SUM(D1:D{lastcolumn.Row-6})-D{lastcolumn.Row-3}-D{lastcolumn.Row-2}";
-                worksheet.Cells[lastcolumn.Row + 1, 5].Formula = $"={worksheet.Cells[lastcolumn.Row, 5].Address}-SUM(E1:E{lastcolumn.Row-6})-E{lastcolumn.Row-3}-E{lastcolumn.Row-2}";
-                worksheet.Cells[lastcolumn.Row + 1, 6].Formula = $"={worksheet.Cells[lastcolumn.Row, 6].Address}-SUM(F1:F{lastcolumn.Row-6})-F{lastcolumn.Row-3}-F{lastcolumn.Row-2}";
+                Excel.Range lastRow = worksheet.Columns[2].Find("Total général", Excel.XlFindLookIn.xlValues, Excel.XlLookAt.xlWhole, Excel.XlSearchOrder.xlByRows, Excel.XlSearchDirection.xlNext);
+                worksheet.Cells[lastRow.Row + 1, 2].Value = "Ecart :";
+                worksheet.Cells[lastRow.Row + 1, 4].Formula = $"={worksheet.Cells[lastRow.Row, 4].Address}-SUM(D1:D{lastRow.Row-6})-D{lastRow.Row-3}-D{lastRow.Row-2}";
+                worksheet.Cells[lastRow.Row + 1, 5].Formula = $"={worksheet.Cells[lastRow.Row, 5].Address}-SUM(E1:E{lastRow.Row-6})-E{lastRow.Row-3}-E{lastRow.Row-2}";
+                worksheet.Cells[lastRow.Row + 1, 6].Formula = $"={worksheet.Cells[lastRow.Row, 6].Address}-SUM(F1:F{lastRow.Row-6})-F{lastRow.Row-3}-F{lastRow.Row-2}";
 
-                worksheet.Range[$"B{lastcolumn.Row + 1}:F{lastcolumn.Row + 1}"].Font.Color = Excel.XlRgbColor.rgbRed;
-                worksheet.Range[$"D{lastcolumn.Row + 1}:F{lastcolumn.Row + 1}"].NumberFormat = "0";
+                worksheet.Range[$"B{lastRow.Row + 1}:F{lastRow.Row + 1}"].Font.Color = Excel.XlRgbColor.rgbRed;
+                worksheet.Range[$"D{lastRow.Row + 1}:F{lastRow.Row + 1}"].NumberFormat = "0";
 
                 worksheet.Columns["A:K"].EntireColumn.AutoFit();
 
                 // add tva
-                worksheet.Cells[lastcolumn.Row + 3, 2].Value = "TAUX";
-                worksheet.Cells[lastcolumn.Row + 3, 3].Value = "CODES";
-                worksheet.Cells[lastcolumn.Row + 4, 2].Value = 0;
-                worksheet.Cells[lastcolumn.Row + 5, 2].Value = 2.1;
-                worksheet.Cells[lastcolumn.Row + 6, 2].Value = 5.5;
-                worksheet.Cells[lastcolumn.Row + 7, 2].Value = 10;
-                worksheet.Cells[lastcolumn.Row + 8, 2].Value = 20;
+                worksheet.Cells[lastRow.Row + 3, 2].Value = "TAUX";
+                worksheet.Cells[lastRow.Row + 3, 3].Value = "CODES";
+                worksheet.Cells[lastRow.Row + 4, 2].Value = 0;
+                worksheet.Cells[lastRow.Row + 5, 2].Value = 2.1;
+                worksheet.Cells[lastRow.Row + 6, 2].Value = 5.5;
+                worksheet.Cells[lastRow.Row + 7, 2].Value = 10;
+                worksheet.Cells[lastRow.Row + 8, 2].Value = 20;
 
-                for (int i = lastcolumn.Row + 4; i <= lastcolumn.Row + 8; i++)
+                for (int i = lastRow.Row + 4; i <= lastRow.Row + 8; i++)
                 {
-                    worksheet.Cells[i, 3].Formula2 = $"=TEXTJOIN(\";\",TRUE,IF($C$2:$C${lastcolumn.Row}={worksheet.Cells[i,2].Address},$A$2:$A${lastcolumn.Row},\"\"))";
+                    worksheet.Cells[i, 3].Formula2 = $"=TEXTJOIN(\";\",TRUE,IF($C$2:$C${lastRow.Row}={worksheet.Cells[i,2].Address},$A$2:$A${lastRow.Row},\"\"))";
                 }
 
 
                 // --- Recap Sheets
                 Excel.Worksheet recapWorksheet = workbook.Worksheets["Temp"];
-                Excel.Worksheet destinationSheet = workbook.Worksheets[sheet];
+                Excel.Worksheet destinationSheet = workbook.Worksheets[sheetIndex];
                 recapWorksheet.Cells.Copy();
                 destinationSheet.Cells.PasteSpecial(Excel.XlPasteType.xlPasteAll);
                 recapWorksheet.Delete();
@@ -290,8 +290,8 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             if (worksheet == null)
                 return;
 
-            Excel.Range chk_valid = worksheet.Range["B3"];
-            string existingDrive = chk_valid.Value2?.ToString() ?? "";
+            Excel.Range driveCountCell = worksheet.Range["B3"];
+            string existingDrive = driveCountCell.Value2?.ToString() ?? "";
             switch (existingDrive)
             {
                 case "0":

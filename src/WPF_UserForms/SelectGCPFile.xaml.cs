@@ -50,15 +50,13 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 string folderPath = "results/"; // Chemin du dossier dans le bucket
                 GoogleCloudStorageService storageService = new GoogleCloudStorageService(bucketName);
 
-                var tmplist = storageService.GetFileNames(folderPath)
+                var fileNames = storageService.GetFileNames(folderPath)
             .Where(name => name.Contains(TypeName))
             .OrderByDescending(name => name)
             .Select(name => name);
 
-                List<GCPFile> sortedFiles = tmplist.Select(name => new GCPFile { Name = name, Type = "Microsoft Excel" })
+                return fileNames.Select(name => new GCPFile { Name = name, Type = "Microsoft Excel" })
             .ToList();
-
-                return sortedFiles;
             }
             catch (Exception ex)
             {

@@ -304,17 +304,17 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             }
         }
 
-        public async Task DownloadFile(string Filename)
+        public async Task DownloadFile(string fileName)
         {
             try
             {
                 string bucketName = "zalteno-extraction-ai-storage";
-                string filename = "results/" + Filename; // Dossier source
-                string destinationPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileName(filename));
+                string gcpFilename = "results/" + fileName; // Dossier source
+                string destinationPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileName(gcpFilename));
 
                 Fonctions.GoogleCloudStorageService storageService = new Fonctions.GoogleCloudStorageService(bucketName);
 
-                await storageService.DownloadFile(filename, destinationPath); // Téléchargement des JSON
+                await storageService.DownloadFile(gcpFilename, destinationPath); // Téléchargement des JSON
 
                 GenererTableauTVA(destinationPath);
 
@@ -331,20 +331,20 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             }
         }
 
-        public void GenererTableauTVA(string TVA_JSON_PATH)
+        public void GenererTableauTVA(string tvaJsonPath)
         {
-            if (!System.IO.File.Exists(TVA_JSON_PATH))
-                throw new System.IO.FileNotFoundException("Fichier JSON TVA introuvable : " + TVA_JSON_PATH);
+            if (!System.IO.File.Exists(tvaJsonPath))
+                throw new System.IO.FileNotFoundException("Fichier JSON TVA introuvable : " + tvaJsonPath);
 
             string templatePath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, TVA_TEMPLATE_FILE);
             if (!System.IO.File.Exists(templatePath))
                 throw new System.IO.FileNotFoundException("Template TVA introuvable : " + templatePath);
 
             // --- Lecture + nettoyage JSON ---
-            var environments = JsonConvert.DeserializeObject<List<JObject>>(System.IO.File.ReadAllText(TVA_JSON_PATH)) ?? [];
+            var documents = JsonConvert.DeserializeObject<List<JObject>>(System.IO.File.ReadAllText(tvaJsonPath)) ?? [];
 
-            var tvaRecords = environments
-                .Select(env => env["result"] as JObject)
+            var tvaRecords = documents
+                .Select(doc => doc["result"] as JObject)
                 .Where(r => r != null)
                 .ToList()
                 .Select(e => new { Entry = e!, Date = ParsePeriode(e!["periode"]?.ToString()) })
@@ -394,7 +394,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                     WriteTVARow(tvaSheet, row, tvaRecords[i]);
                 }
 
-                var fileNameWithoutExt = System.IO.Path.GetFileNameWithoutExtension(TVA_JSON_PATH);
+                var fileNameWithoutExt = System.IO.Path.GetFileNameWithoutExtension(tvaJsonPath);
                 if (!string.IsNullOrEmpty(fileNameWithoutExt))
                 {
                     var recapIndex = fileNameWithoutExt.IndexOf("Récap", StringComparison.Ordinal);
