@@ -159,11 +159,11 @@ namespace Outils_Excel___Zalteno.Fonctions
         {
             List<JsonReader.ShortCut> current = JsonReader.GetAll();
 
-            bool needs = current.Any(s =>
+            bool needsMigration = current.Any(s =>
                 s.type != null
                 && (s.type.StartsWith("INT_Color_", StringComparison.OrdinalIgnoreCase)
                     || s.type.StartsWith("POL_Color_", StringComparison.OrdinalIgnoreCase)));
-            if (!needs) return;
+            if (!needsMigration) return;
 
             Logger.Info("Migration v2 détectée : conversion des entrées héritées.");
 
@@ -172,13 +172,13 @@ namespace Outils_Excel___Zalteno.Fonctions
             int countDropped = 0;
             foreach (var sc in current)
             {
-                var out_ = ConvertLegacyEntry(sc, out bool wasConverted);
-                if (out_ == null)
+                var entry = ConvertLegacyEntry(sc, out bool wasConverted);
+                if (entry == null)
                 {
                     countDropped++;
                     continue;
                 }
-                converted.Add(out_);
+                converted.Add(entry);
                 if (wasConverted) countConverted++;
             }
 
@@ -299,14 +299,14 @@ namespace Outils_Excel___Zalteno.Fonctions
             }
         }
 
-        private static void ReleaseCom(params object[] objs)
+        private static void ReleaseCom(params object[] comObjects)
         {
-            foreach (var o in objs)
+            foreach (var comObject in comObjects)
             {
                 try
                 {
-                    if (o != null && System.Runtime.InteropServices.Marshal.IsComObject(o))
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(o);
+                    if (comObject != null && System.Runtime.InteropServices.Marshal.IsComObject(comObject))
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(comObject);
                 }
                 catch { }
             }

@@ -28,8 +28,8 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
       {
         if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
         {
-          var c = dlg.Color;
-          HtmlSelection = $"#{c.R:X2}{c.G:X2}{c.B:X2}";
+          var color = dlg.Color;
+          HtmlSelection = $"#{color.R:X2}{color.G:X2}{color.B:X2}";
           Close();
         }
       }

@@ -215,8 +215,8 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             else
             {
                 // Modification / suppression : même UI, mais on lit le raccourci existant pour cette couleur.
-                ColorForm configsForm = new ColorForm(_colorFilter);
-                configsForm.ShowDialog();
+                ColorForm colorForm = new ColorForm(_colorFilter);
+                colorForm.ShowDialog();
                 if (string.IsNullOrEmpty(ColorForm.htmlColor))
                     return;
 

@@ -21,15 +21,15 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
     {
         public ICollectionView RaccourcisView { get; set; }
         public static bool ResumeProcess;
-        public ObservableCollection<ShortCut2> LesRaccourcis { get; set; } = new ObservableCollection<ShortCut2>();
-        public ObservableCollection<ShortCut1> MesRaccourcis { get; set; } = new ObservableCollection<ShortCut1>();
+        public ObservableCollection<ExcelShortCut> LesRaccourcis { get; set; } = new ObservableCollection<ExcelShortCut>();
+        public ObservableCollection<UserShortCut> MesRaccourcis { get; set; } = new ObservableCollection<UserShortCut>();
         public ShortCutIndex()
         {
             InitializeComponent();
-            Loaddata1();
+            LoadLesRaccourcis();
             RaccourcisView = CollectionViewSource.GetDefaultView(LesRaccourcis);
             RaccourcisView.Filter = FiltreRaccourcis;
-            Loaddata2();
+            LoadMesRaccourcis();
             this.DataContext = this;
             Fonctions.ApplicationInsights.ApplicationInsight("Index_Raccourcis");
 
@@ -42,9 +42,9 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             this.Close();
         }
 
-        public void Loaddata1() //sur Index Raccourcis
+        public void LoadLesRaccourcis() //sur Index Raccourcis
         {
-            var items = Read2();
+            var items = ReadLesRaccourcis();
             LesRaccourcis.Clear();
 
             foreach (var item in items)
@@ -52,9 +52,9 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 LesRaccourcis.Add(item);
             }
         }
-        public void Loaddata2() //sur "Mes" Raccourcis
+        public void LoadMesRaccourcis() //sur "Mes" Raccourcis
         {
-            var items = Read();
+            var items = ReadMesRaccourcis();
             MesRaccourcis.Clear();
 
             foreach (var item in items)
@@ -83,9 +83,9 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             }
         }
 
-        private bool FiltreRaccourcis(object obj)
+        private bool FiltreRaccourcis(object item)
         {
-            if (!(obj is ShortCut2 cmd))
+            if (!(item is ExcelShortCut raccourci))
                 return false;
 
             if (string.IsNullOrWhiteSpace(SearchBox.Text) || SearchBox.Text == "Recherche ...")
@@ -93,8 +93,8 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
 
             string keyword = SearchBox.Text.ToLower();
 
-            bool actionMatch = cmd.type != null && cmd.type.ToLower().Contains(keyword);
-            bool keysMatch = cmd.keys != null && cmd.keys.ToLower().Contains(keyword);
+            bool actionMatch = raccourci.type != null && raccourci.type.ToLower().Contains(keyword);
+            bool keysMatch = raccourci.keys != null && raccourci.keys.ToLower().Contains(keyword);
 
             return actionMatch || keysMatch;
         }
@@ -137,44 +137,44 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
         }
 
 
-        public static List<ShortCut1> Read()
+        public static List<UserShortCut> ReadMesRaccourcis()
         {
             try
             {
                 string filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Apps", "2.0", "Shortcuts.json");
 
                 if (!File.Exists(filePath))
-                    return new List<ShortCut1>();
+                    return new List<UserShortCut>();
 
                 string json = File.ReadAllText(filePath);
 
-                var mesRaccourcis = JsonConvert.DeserializeObject<List<ShortCut1>>(json);
+                var mesRaccourcis = JsonConvert.DeserializeObject<List<UserShortCut>>(json);
 
-                return mesRaccourcis ?? new List<ShortCut1>(); // éviter le null
+                return mesRaccourcis ?? new List<UserShortCut>(); // éviter le null
             }
             catch
             {
-                return new List<ShortCut1>(); // fallback si le fichier est corrompu ou inaccessible
+                return new List<UserShortCut>(); // fallback si le fichier est corrompu ou inaccessible
             }
 
         }
-        public static List<ShortCut2> Read2()
+        public static List<ExcelShortCut> ReadLesRaccourcis()
         {
             try
             {
                 string chemin = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Liste_Raccourcis.json");
 
                 if (!File.Exists(chemin))
-                    return new List<ShortCut2>();
+                    return new List<ExcelShortCut>();
 
                 string json = File.ReadAllText(chemin);
-                var lesRaccourcis = JsonConvert.DeserializeObject<List<ShortCut2>>(json);
+                var lesRaccourcis = JsonConvert.DeserializeObject<List<ExcelShortCut>>(json);
 
-                return lesRaccourcis ?? new List<ShortCut2>(); // éviter le null
+                return lesRaccourcis ?? new List<ExcelShortCut>(); // éviter le null
             }
             catch
             {
-                return new List<ShortCut2>(); // fallback si le fichier est corrompu ou inaccessible
+                return new List<ExcelShortCut>(); // fallback si le fichier est corrompu ou inaccessible
             }
 
         }

@@ -3,7 +3,7 @@ using static System.Windows.Forms.VisualStyles.VisualStyleElement.TrackBar;
 
 namespace Outils_Excel___Zalteno.WPF_UserForms
 {
-    public class ShortCut2
+    public class ExcelShortCut
     {
         public string type { get; set; }    
 
@@ -14,7 +14,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
 
     }
 
-    public class ShortCut1
+    public class UserShortCut
     {
         public string type { get; set; }
 

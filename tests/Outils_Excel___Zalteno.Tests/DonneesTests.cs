@@ -11,12 +11,12 @@ namespace Outils_Excel___Zalteno.Tests
 {
     public class DonneesTests
     {
-        // Lu comme ShortCutIndex.Read2 le lit, à côté du complément : une entrée par combinaison réservée à Excel.
+        // Lu comme ShortCutIndex.ReadLesRaccourcis le lit, à côté du complément : une entrée par combinaison réservée à Excel.
         [Fact]
         public void ListeRaccourcis_DecritChaqueRaccourciReserveDExcel()
         {
             string chemin = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Liste_Raccourcis.json");
-            var liste = JsonConvert.DeserializeObject<List<ShortCut2>>(File.ReadAllText(chemin));
+            var liste = JsonConvert.DeserializeObject<List<ExcelShortCut>>(File.ReadAllText(chemin));
 
             // « CTRL + ALT + V » redevient « ^%v », la notation d'OnKey.
             var combinaisons = liste.Select(r => r.keys.Replace(" ", "").Replace("CTRL+", "^").Replace("ALT+", "%")

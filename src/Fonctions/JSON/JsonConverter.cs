@@ -32,9 +32,9 @@ namespace Outils_Excel___Zalteno.Fonctions.JSON
 
             try
             {
-                JObject obj = JObject.Parse(jsonInput);
+                JObject reponse = JObject.Parse(jsonInput);
 
-                string content = obj["choices"]?[0]?["message"]?["content"]?.ToString();
+                string content = reponse["choices"]?[0]?["message"]?["content"]?.ToString();
                 if (string.IsNullOrEmpty(content)) return lignes;
 
                 // Nettoyage léger des fences Markdown
@@ -45,10 +45,10 @@ namespace Outils_Excel___Zalteno.Fonctions.JSON
                 // Si c’est un tableau
                 if (content.StartsWith("["))
                 {
-                    JArray array = JArray.Parse(content);
-                    foreach (JToken t in array)
+                    JArray tableau = JArray.Parse(content);
+                    foreach (JToken element in tableau)
                     {
-                        lignes.Add(ParseLigneTVA((JObject)t));
+                        lignes.Add(ParseLigneTVA((JObject)element));
                     }
                 }
                 else // Sinon c’est un objet unique
@@ -111,7 +111,7 @@ namespace Outils_Excel___Zalteno.Fonctions.JSON
         }
 
         /// <summary>
-        /// Version améliorée pour nettoyer les résultats venant de l’OCR.
+        /// Nettoie les résultats venant de l’OCR.
         /// Corrige les retours à la ligne, \n littéraux, antislash, JSON imbriqué, etc.
         /// </summary>
         public static string CleanOCROutput(string input)
@@ -119,11 +119,11 @@ namespace Outils_Excel___Zalteno.Fonctions.JSON
             try
             {
                 // 1) Essayer de désérialiser comme du JSON imbriqué
-                dynamic obj = JsonConvert.DeserializeObject(input);
+                dynamic parsed = JsonConvert.DeserializeObject(input);
 
-                if (obj != null && obj.Text != null)
+                if (parsed != null && parsed.Text != null)
                 {
-                    input = (string)obj.Text; // OCR renvoie souvent un champ Text
+                    input = (string)parsed.Text; // OCR renvoie souvent un champ Text
                 }
             }
             catch
