@@ -52,7 +52,7 @@ namespace Outils_Excel___Zalteno.Fonctions
                 string folderName = "API/";
                 GoogleCloudStorageService gcsService = new GoogleCloudStorageService(bucketName);
                 List<string> fileURL = gcsService.GetFileURL(folderName);
-                if (fileURL.Count > 0)
+                if (fileURL.Count > 2)
                 {
 
                     app.Range["A1"].Value = $"{fileURL[1]} - {fileURL[2]}";

@@ -266,7 +266,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
         public static async Task UploadMAFiles()
         {
             var storageService = new GoogleCloudStorageService("zalteno-extraction-ai-storage");
-            int filenumber = 1;
+            int filenumber = 0;
 
             // Open LoadingForm in a separate STA thread so the UI stays responsive during uploads
             LoadingForm loadingForm = null;
@@ -328,9 +328,14 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 GoogleCloudStorageService storageService = new GoogleCloudStorageService(GoogleCloudBucket);
                 await storageService.DownloadFile(outputGCPFilePath, outputLocalFilePath);
 
-                RunCoherenceCheckAndExport(outputLocalFilePath, avecDetail);
-
-                File.Delete(outputLocalFilePath);
+                try
+                {
+                    RunCoherenceCheckAndExport(outputLocalFilePath, avecDetail);
+                }
+                finally
+                {
+                    File.Delete(outputLocalFilePath);
+                }
             }
             catch (System.Exception ex)
             {

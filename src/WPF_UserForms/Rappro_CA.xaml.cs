@@ -41,7 +41,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 string fileExtension = Path.GetExtension(dialog.FileName).ToLower();
-                string[] allowedExtensions = { ".xlsx", ".xls", ".xlsm" };
+                string[] allowedExtensions = { ".xlsx", ".xls", ".xlsm", ".xlsb" };
 
                 if (allowedExtensions.Contains(fileExtension))
                 {
@@ -115,34 +115,36 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             if (magasinPath != string.Empty)
             {
                 app.Worksheets[2].UsedRange.ClearContents();
-                TraitementDoc(magasinPath, 2);
+                if (!TraitementDoc(magasinPath, 2)) return;
             }
             if (drivePath != string.Empty)
             {
                 app.Worksheets[3].UsedRange.ClearContents();
-                TraitementDoc(drivePath, 3);
+                if (!TraitementDoc(drivePath, 3)) return;
             }
             if (drive2Path != string.Empty)
             {
                 app.Worksheets[4].UsedRange.ClearContents();
-                TraitementDoc(drive2Path, 4);
+                if (!TraitementDoc(drive2Path, 4)) return;
             }
             if (drive3Path != string.Empty)
             {
                 app.Worksheets[5].UsedRange.ClearContents();
-                TraitementDoc(drive3Path, 5);
+                if (!TraitementDoc(drive3Path, 5)) return;
             }
 
             Fonctions.ApplicationInsights.ApplicationInsight("Automatisation_CA", 1);
             this.Close();
         }
 
-        private void TraitementDoc(string path, long sheetIndex)
+        // Faux quand le traitement est abandonné (fichier à plusieurs feuilles) : les fichiers suivants ne sont pas traités.
+        private bool TraitementDoc(string path, long sheetIndex)
         {
+            Excel.Workbook wb = null;
+            Excel.Worksheet worksheet = null;
             try
             {
                 Excel.Application app = Globals.ThisAddIn.Application;
-                Excel.Workbook wb = null;
                 Excel.Workbook workbook = app.ActiveWorkbook;
 
                 wb = app.Workbooks.Open(path, Type.Missing, true, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
@@ -153,12 +155,12 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                     wb.Close(false);
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(wb);
                     this.Close();
-                    return;
+                    return false;
                 }
 
                 Excel.Worksheet temp = wb.Sheets[1];
                 temp.Copy(After: workbook.Sheets[workbook.Sheets.Count]);
-                Excel.Worksheet worksheet = workbook.ActiveSheet;
+                worksheet = workbook.ActiveSheet;
                 worksheet.Name = "temp";
 
                 // close excel file
@@ -167,6 +169,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                     // close temp file
                     wb.Close(false);
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(wb);
+                    wb = null;
                 }
 
                 // remove empty col A
@@ -280,8 +283,12 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             }
             catch
             {
+                // Le fichier source est refermé et la copie de travail retirée, pour ne pas gêner le traitement suivant.
+                if (wb != null) { wb.Close(false); System.Runtime.InteropServices.Marshal.ReleaseComObject(wb); }
+                worksheet?.Delete();
                 System.Windows.Forms.MessageBox.Show($"Erreur sur le traitement du document {Path.GetFileName(path)}.");
             }
+            return true;
         }
 
         private void ajustwindow()

@@ -33,6 +33,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
         {
             //Reset la couleur du cercle
             ColorCircle.Background = new SolidColorBrush(Colors.Transparent);
+            _oldKeys = null; // la combinaison d'origine est relue pour le type choisi
 
             string selectedType = (ComboboxType.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString();
             if (selectedType is null) return;
@@ -394,7 +395,8 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 return;
             }
 
-            if (!TryBuildCombinaison(out string combinaison)) return;
+            // On supprime le raccourci chargé, même si la lettre ou la touche ont été changées depuis.
+            string combinaison = _oldKeys;
 
             if (!JsonReader.ContainsKey(combinaison))
             {

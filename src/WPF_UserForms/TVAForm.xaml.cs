@@ -229,7 +229,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
 
             Fonctions.GoogleCloudStorageService storageService = new Fonctions.GoogleCloudStorageService(bucketName);
 
-            int filenumber = 1;
+            int filenumber = 0;
 
             // Démarrer le formulaire dans un thread séparé
             LoadingForm? loadingForm = null;
@@ -316,9 +316,14 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
 
                 await storageService.DownloadFile(gcpFilename, destinationPath); // Téléchargement des JSON
 
-                GenererTableauTVA(destinationPath);
-
-                System.IO.File.Delete(destinationPath); // Suppression du json
+                try
+                {
+                    GenererTableauTVA(destinationPath);
+                }
+                finally
+                {
+                    System.IO.File.Delete(destinationPath); // Suppression du json
+                }
             }
             catch (Exception ex)
             {

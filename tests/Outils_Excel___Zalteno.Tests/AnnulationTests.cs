@@ -90,6 +90,9 @@ namespace Outils_Excel___Zalteno.Tests
             Assert.Equal("Scope vide", erreur);
             Assert.False(UndoManager.TryCapture("x", Zone("A:A"), SnapshotScope.Value, out erreur));
             Assert.StartsWith("Zone trop grande (", erreur);
+            // La feuille entière compte plus de cellules qu'un int n'en tient.
+            Assert.False(UndoManager.TryCapture("x", _feuille.Cells, SnapshotScope.Value, out erreur));
+            Assert.StartsWith("Zone trop grande (", erreur);
             Assert.Equal(0, UndoManager.Count);
         }
 

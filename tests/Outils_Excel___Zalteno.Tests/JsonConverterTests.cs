@@ -43,6 +43,8 @@ namespace Outils_Excel___Zalteno.Tests
             Assert.Equal("Page 1\nfin", JsonConverter.CleanOCROutput("{\"Text\": \"  Page 1\\nfin  \"}"));
             // Un guillemet nu empêche de le lire comme une chaîne JSON : les \n littéraux sont traduits un à un.
             Assert.Equal("Ligne 1\n\tLigne \"2\"", JsonConverter.CleanOCROutput(@"Ligne 1\n\tLigne ""2"""));
+            // Un antislash échappé suivi de n ou t (un chemin) reste un antislash suivi de la lettre.
+            Assert.Equal(@"Dossier ""C:\new\tva""", JsonConverter.CleanOCROutput(@"Dossier ""C:\\new\\tva"""));
         }
     }
 }

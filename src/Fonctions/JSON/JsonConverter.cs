@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace Outils_Excel___Zalteno.Fonctions.JSON
@@ -138,12 +139,8 @@ namespace Outils_Excel___Zalteno.Fonctions.JSON
             }
             catch { }
 
-            // 3) Traduire les séquences d'échappements classiques
-            return input
-                .Replace("\\n", "\n")
-                .Replace("\\t", "\t")
-                .Replace("\\\"", "\"")
-                .Replace("\\\\", "\\")
+            // 3) Traduire les séquences d'échappements classiques, en une seule passe (« \\n » reste un antislash suivi de n)
+            return Regex.Replace(input, @"\\([nt""\\])", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value == "t" ? "\t" : m.Groups[1].Value)
                 .Trim();
         }
 

@@ -40,7 +40,7 @@ namespace Outils_Excel___Zalteno.Fonctions.Undo
 
             try
             {
-                long cells = zone.Cells.Count;
+                long cells = Convert.ToInt64(zone.Cells.CountLarge);
                 if (cells > MaxCells)
                 {
                     error = $"Zone trop grande ({cells:N0} cellules, max {MaxCells:N0})";
@@ -153,6 +153,7 @@ namespace Outils_Excel___Zalteno.Fonctions.Undo
             Workbook wb = null;
             Worksheet ws = null;
             Microsoft.Office.Interop.Excel.Range target = null;
+            bool wasProtectedBefore = false;
 
             XlCalculation prevCalc = app.Calculation;
             bool prevEvents = app.EnableEvents;
@@ -174,6 +175,7 @@ namespace Outils_Excel___Zalteno.Fonctions.Undo
                 app.EnableEvents = false;
                 app.Calculation = XlCalculation.xlCalculationManual;
 
+                wasProtectedBefore = ws.ProtectContents;
                 if (ws.ProtectContents) ws.Unprotect();
 
                 // Activer wb/ws sans toucher la sélection : un Range construit via
@@ -209,6 +211,8 @@ namespace Outils_Excel___Zalteno.Fonctions.Undo
             }
             catch (Exception ex)
             {
+                // Écriture interrompue : la feuille retrouve la protection qu'elle avait avant la restauration.
+                if (wasProtectedBefore && !ws.ProtectContents) ws.Protect();
                 error = ex.Message;
                 return false;
             }
