@@ -211,7 +211,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
 
                 try
                 {
-                    await GoogleCloudStorageService.APIGCP(TransformFiles(files), "Marges arrières", EmailTxtBox.Text, ClotureDate.ToString("yyyy") + "-" + ClotureDate.ToString("MM") + " " + EntTxtBox.Text.ToUpper() + " - Récap marges arrières");
+                    await GoogleCloudStorageService.APIGCP(TransformFiles(selectedFilePaths.ToArray()), "Marges arrières", EmailTxtBox.Text, ClotureDate.ToString("yyyy") + "-" + ClotureDate.ToString("MM") + " " + EntTxtBox.Text.ToUpper() + " - Récap marges arrières");
                 }
                 catch (System.Exception ex)
                 {

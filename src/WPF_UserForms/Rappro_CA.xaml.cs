@@ -134,6 +134,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
             }
 
             Fonctions.ApplicationInsights.ApplicationInsight("Automatisation_CA", 1);
+            ResumeProcess = true;
             this.Close();
         }
 

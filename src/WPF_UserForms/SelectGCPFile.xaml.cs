@@ -30,6 +30,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
         public SelectGCPFile()
         {
             InitializeComponent();
+            ResumeProcess = false; // fermée par sa croix, la fenêtre ne rend pas le choix d'une ouverture précédente
             var files = Storagefilename() ?? new List<GCPFile>();
             LesFichiers = new ObservableCollection<GCPFile>(files);
             DataContext = this;

@@ -170,7 +170,7 @@ namespace Outils_Excel___Zalteno.WPF_UserForms
                 {
                     try
                     {
-                        await Fonctions.GoogleCloudStorageService.APIGCP(TransformFiles(files), "TVA",
+                        await Fonctions.GoogleCloudStorageService.APIGCP(TransformFiles(selectedFilePaths.ToArray()), "TVA",
                             this.EmailTxtBox.Text, ClotureDate.ToString("yyyy") + "-" + ClotureDate.ToString("MM") + " " + this.EntTxtBox.Text.ToUpper() + " - Récap déclarations CA3");
                     }
                     catch (Exception ex)
