@@ -38,8 +38,9 @@ namespace Microsoft.Office.Interop.Excel
         public Range EntireColumn => new Range(_ws, 1, Column, Worksheet.MaxRows, LastCol, Mode.Colonnes);
 
         // Comme Excel, Count déborde au-delà d'un int (la feuille entière) ; CountLarge donne le compte entier.
-        public int Count => checked((int)(long)CountLarge);
-        public dynamic CountLarge => _mode == Mode.Lignes ? NbLignes : _mode == Mode.Colonnes ? NbColonnes : (long)NbLignes * NbColonnes;
+        public int Count => checked((int)Compte);
+        public dynamic CountLarge => Compte;
+        private long Compte => _mode == Mode.Lignes ? NbLignes : _mode == Mode.Colonnes ? NbColonnes : (long)NbLignes * NbColonnes;
 
         /// <summary>Cells[ligne, colonne], Rows[i], Columns[i], Columns["A:A"], Rows["1:3"].</summary>
         public dynamic this[object RowIndex, object ColumnIndex = null]
